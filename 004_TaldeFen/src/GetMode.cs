@@ -1,0 +1,8 @@
+namespace TaldeFen
+{
+    public enum GetMode
+    {
+        Free,
+        Pay
+    }
+}

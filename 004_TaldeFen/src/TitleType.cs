@@ -1,0 +1,8 @@
+namespace TaldeFen
+{
+    public enum TitleType
+    {
+        XAML,
+        GT
+    }
+}
