@@ -110,7 +110,7 @@ namespace NortaRix {
                     Send(index, tallyLightNumbers.Contains(index));
                 }
             } else {
-                for (var pinIndex = 0; pinIndex < this.maxPin; ++pinIndex) {
+                for (var pinIndex = 0; pinIndex <= this.maxPin; ++pinIndex) {
                     Send(pinIndex, tallyLightNumbers.Contains(pinIndex));
                 }
             }
@@ -366,7 +366,7 @@ namespace NortaRix {
                     Send(index, (index== pinNumber));
                 }
             } else {
-                for (var pinIndex = 0; pinIndex < this.maxPin; ++pinIndex) {
+                for (var pinIndex = 0; pinIndex <= this.maxPin; ++pinIndex) {
                     Send(pinIndex, (pinIndex == pinNumber));
                 }
             }

@@ -113,8 +113,9 @@ namespace Startup
         {
             base.OnFormClosing(e);
             // The base call runs first, so this overrides any handler's choice. The user cannot
-            // close the dialog without picking an edition.
-            if (e.CloseReason == CloseReason.UserClosing || e.CloseReason == CloseReason.TaskManagerClosing)
+            // close the dialog without picking an edition. Mono reports the close that a pick
+            // starts as UserClosing too, so a set DialogResult lets it through.
+            if (this.DialogResult == DialogResult.None && (e.CloseReason == CloseReason.UserClosing || e.CloseReason == CloseReason.TaskManagerClosing))
             {
                 e.Cancel = true;
             }
