@@ -13,18 +13,23 @@ namespace BugReport
         static void Main(string[] args)
         {
             var log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BugReport.log");
-            for (var attempt = 0; ; attempt++)
+            // Reports may run at the same moment: a lock file made with CreateNew lets one
+            // process append at a time, and gives up waiting after about two seconds.
+            FileStream lockFile = null;
+            for (var attempt = 0; lockFile == null && attempt < 100; attempt++)
             {
                 try
                 {
-                    File.AppendAllText(log, string.Join("\t", args) + Environment.NewLine);
-                    return;
+                    lockFile = new FileStream(log + ".lock", FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose);
                 }
-                catch (IOException) when (attempt < 50)
+                catch (IOException)
                 {
-                    // Another report is writing the log at the same moment.
                     Thread.Sleep(20);
                 }
+            }
+            using (lockFile)
+            {
+                File.AppendAllText(log, string.Join("\t", args) + Environment.NewLine);
             }
         }
     }
