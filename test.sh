@@ -16,5 +16,6 @@ if [ -z "$DISPLAY" ]; then
     export DISPLAY=:97
 fi
 dotnet build NortaRix.slnx
-dotnet test NortaRix.slnx --no-build 2>&1 | tee /tmp/nortarix-test.log
+# The tally-light tests open a pseudo-terminal as a serial port, which Mono needs this for.
+LD_PRELOAD="$PWD/stubs/FirmataDevice/libptyioctl.so" dotnet test NortaRix.slnx --no-build 2>&1 | tee /tmp/nortarix-test.log
 grep -E "^(Passed|Failed)!" /tmp/nortarix-test.log | sed -E 's/.*Failed: +([0-9]+), Passed: +([0-9]+).*/\2 passed, \1 failed/'
