@@ -21,6 +21,12 @@ namespace Tests
         private Process device;
         private ArduinoTallyLight light;
 
+        static TallyLightTests()
+        {
+            // Each light's send loop holds a pool thread; the runner's own threads must not starve it.
+            ThreadPool.SetMinThreads(16, 16);
+        }
+
         private void StartDevice()
         {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FirmataDevice.exe");
