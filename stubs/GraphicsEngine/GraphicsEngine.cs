@@ -4,8 +4,6 @@
 // the bitmaps it uses.
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Text;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
