@@ -1,3 +1,5 @@
+// Part of the stand-in for the maker's Direct2D title engine (see GraphicsEngine.cs): text
+// objects, brushes, bitmap sources, fonts and the font helper.
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,3 +1,5 @@
+// Part of the stand-in for the outside PSD readers (see PsdFile.cs): the type-tool data of a
+// text layer and its EngineData parser.
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;

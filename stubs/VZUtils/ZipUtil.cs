@@ -1,3 +1,5 @@
+// Stand-in for the maker's utility library VZUtils, which can't be had: zip packages of
+// URI-named parts.
 using System;
 using System.Collections.Generic;
 using System.IO;

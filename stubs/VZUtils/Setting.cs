@@ -1,3 +1,5 @@
+// Stand-in for the maker's utility library VZUtils, which can't be had: machine facts and the
+// machine's id.
 using System;
 using System.IO;
 using System.Text;

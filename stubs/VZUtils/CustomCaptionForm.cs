@@ -1,3 +1,5 @@
+// Stand-in for the maker's utility library VZUtils, which can't be had: the caption form and
+// the separator line that the launcher's dialog uses.
 using System;
 using System.Drawing;
 using System.Windows.Forms;

@@ -1,3 +1,5 @@
+// Stand-in for the maker's utility library VZUtils, which can't be had: XML settings files
+// and INI reading.
 using System;
 using System.IO;
 using System.Xml;

@@ -1,3 +1,5 @@
+// Stand-in for the maker's utility library VZUtils, which can't be had: the cancelable task
+// and the queued dispatcher.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,3 +1,5 @@
+// Stand-in for the maker's utility library VZUtils, which can't be had: AES encryption and
+// reading a file into a stream.
 using System;
 using System.IO;
 using System.Security.Cryptography;

@@ -1,3 +1,5 @@
+// Stand-in for the maker's utility library VZUtils, which can't be had: files, paths,
+// processes, 7z archives, exception text and list helpers.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
