@@ -123,7 +123,7 @@ namespace Tests
         [Fact]
         public void StreamLogsArePackedIntoOneArchive()
         {
-            BugUtil.STREAM_LOG_FOLDER_PATH = Path.Combine(dir, "streamlog");
+            BugUtil.STREAM_LOG_FOLDER_PATH = dir + "\\peldaro\\streamlog";
             var a = MakeFile(BugUtil.STREAM_LOG_FOLDER_PATH, "a.txt", 10);
             var b = MakeFile(BugUtil.STREAM_LOG_FOLDER_PATH, "b.txt", 20);
             var empty = MakeFile(BugUtil.STREAM_LOG_FOLDER_PATH, "empty.txt", 0);
@@ -134,7 +134,7 @@ namespace Tests
             Assert.False(File.Exists(a) || File.Exists(b));
             Assert.True(File.Exists(empty));
 
-            var list = Process.Start(new ProcessStartInfo("7z", "l \"" + call[1] + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            var list = Process.Start(new ProcessStartInfo("7z", "l \"" + call[1].Replace('\\', '/') + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
             var listing = list.StandardOutput.ReadToEnd();
             list.WaitForExit();
             Assert.Contains("2 files", listing);

@@ -115,11 +115,13 @@ namespace VZUtils
     public static class SevenZipUtil
     {
         /// <summary>
-        /// Packs files into a 7z archive at archivePath with the 7z command.
+        /// Packs files into a 7z archive at archivePath with the 7z command; a '\' in the paths
+        /// separates folders here too.
         /// </summary>
         public static void Create(string archivePath, List<string> files)
         {
-            var psi = new ProcessStartInfo("7z", "a -t7z -bd -y \"" + archivePath + "\" " + string.Join(" ", files.Select(f => "\"" + f + "\"")))
+            Func<string, string> quote = p => "\"" + p.Replace('\\', Path.DirectorySeparatorChar) + "\"";
+            var psi = new ProcessStartInfo("7z", "a -t7z -bd -y " + quote(archivePath) + " " + string.Join(" ", files.Select(quote)))
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
