@@ -92,6 +92,50 @@ namespace Tests
             }
         }
 
+        class ReversingEncryption : Encryption
+        {
+            public int Calls;
+            public byte[] Encrypt(byte[] source) { Calls++; return source.Reverse().ToArray(); }
+            public byte[] Decrypt(byte[] source) { Calls++; return source.Reverse().ToArray(); }
+        }
+
+        [Fact]
+        public void AGivenEncryptionPacksAndOpensTheFile()
+        {
+            var encryption = new ReversingEncryption();
+            var stream = new MemoryStream();
+            using (var file = NortaRixTitleFile.Open(stream, FileMode.Create, FileAccess.Write, encryption))
+            {
+                file.HeadInfo = new HeadInfo { no = "8", name = "own" };
+                file.SetContentFromUriList(XamlTitle());
+                file.Save();
+            }
+            using (var file = NortaRixTitleFile.Open(new MemoryStream(stream.ToArray()), FileMode.Open, FileAccess.Read, encryption))
+            {
+                Assert.Equal("own", file.HeadInfo.name);
+                Assert.Equal("thumbnail", System.Text.Encoding.UTF8.GetString(file.Thumbnail));
+            }
+            Assert.Equal(2, encryption.Calls);
+        }
+
+        [Fact]
+        public void SavingAFileOpenedForReadingAndWritingReplacesIt()
+        {
+            var path = Pack(XamlTitle());
+            using (var file = NortaRixTitleFile.Open(path, FileMode.Open, FileAccess.ReadWrite))
+            {
+                var head = file.HeadInfo;
+                head.name = "renamed";
+                file.HeadInfo = head;
+                file.Save();
+            }
+            using (var file = NortaRixTitleFile.Open(path, FileMode.Open, FileAccess.Read))
+            {
+                Assert.Equal("renamed", file.HeadInfo.name);
+                Assert.Equal("thumbnail", System.Text.Encoding.UTF8.GetString(file.Thumbnail));
+            }
+        }
+
         [Fact]
         public void BadInputsAreRefusedWithTheirMessages()
         {

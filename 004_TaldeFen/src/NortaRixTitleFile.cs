@@ -140,14 +140,16 @@ namespace TaldeFen
         /// <returns></returns>
         public static NortaRixTitleFile Open(string path, FileMode mode, FileAccess access)
         {
+            FileStream stream = null;
             try
             {
-                NortaRixTitleFile nortarixFile = Open(new FileStream(path, mode, access), mode, access);
+                NortaRixTitleFile nortarixFile = Open(stream = new FileStream(path, mode, access), mode, access);
                 nortarixFile.path = path;
                 return nortarixFile;
             }
             catch
             {
+                stream?.Close();
                 throw;
             }
         }
@@ -190,7 +192,7 @@ namespace TaldeFen
             {
                 if (decryptionStream == null)
                 {
-                    decryptionStream = new MemoryStream(EncryptionUtil.DecryptBytesFromBytes_Aes(openStream.ToArray()));
+                    decryptionStream = new MemoryStream(encryption.Decrypt(openStream.ToArray()));
                 }
 
                 return decryptionStream;
@@ -205,6 +207,11 @@ namespace TaldeFen
             set
             {
                 HeadInfo info = value;
+                //已读取的文件先取出内容，内容的位置取决于原来的头长度
+                if (openStream != null && contentStream == null)
+                {
+                    contentStream = (MemoryStream)Content;
+                }
 
                 byte[] headBuff = info.ToBytes();
                 headStream?.Close();
@@ -344,7 +351,13 @@ namespace TaldeFen
 
                 byte[] src = headLenStream.ToArray()
                             .Concat(headStream.ToArray().Concat(contentStream.ToArray()).ToArray()).ToArray();
-                byte[] buff = EncryptionUtil.EncryptBytesToBytes_Aes(src);
+                byte[] buff = encryption.Encrypt(src);
+                //读写打开时流位置在末尾，从头覆盖写入
+                if (fileStream.CanSeek)
+                {
+                    fileStream.SetLength(0);
+                    fileStream.Position = 0;
+                }
                 fileStream.Write(NORTARIX_TITLE_FILE_FORMAT_SUFFIX, 0, 3);
                 fileStream.Write(buff, 0, buff.Length);
             }

@@ -29,6 +29,7 @@ namespace TaldeFen
         {
             Stream stream = saveZipFile();
             XAMLFiles xamlFiles = XAMLFiles.CreateUnCompressPackage(ZipUtil.UnZip(stream));
+            xamlFiles.Dispose();
             using (Stream thumbnailStream = ZipUtil.ReadFromZip(stream, path => path.EndsWith(".xaml.jpg")))
             {
                 if (thumbnailStream == null)
