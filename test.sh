@@ -17,5 +17,7 @@ if [ -z "$DISPLAY" ]; then
 fi
 dotnet build NortaRix.slnx
 # The tally-light tests open a pseudo-terminal as a serial port, which Mono needs this for.
-LD_PRELOAD="$PWD/stubs/FirmataDevice/libptyioctl.so" dotnet test NortaRix.slnx --no-build 2>&1 | tee /tmp/nortarix-test.log
+# Each light's send loop holds a pool thread, and Mono's pool starts with one running thread a
+# core (SetMinThreads does not raise that), so the run allows more from the start.
+MONO_THREADS_PER_CPU=8 LD_PRELOAD="$PWD/stubs/FirmataDevice/libptyioctl.so" dotnet test NortaRix.slnx --no-build 2>&1 | tee /tmp/nortarix-test.log
 grep -E "^(Passed|Failed)!" /tmp/nortarix-test.log | sed -E 's/.*Failed: +([0-9]+), Passed: +([0-9]+).*/\2 passed, \1 failed/'

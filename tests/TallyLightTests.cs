@@ -142,14 +142,14 @@ namespace Tests
         }
 
         [Fact]
-        public void DestorySwitchesTheLowPinsOffAndCloses()
+        public void DestorySwitchesEveryPinOffAndCloses()
         {
             Connect();
             light.Send(new[] { 3, 14 }, null);
             AssertLit(3, 14);
             light.Destory();
             Assert.True(WaitFor(() => light.GetConnectStatus() == TallyLightConnectStatus.Closed, 3000));
-            AssertLit(14);
+            AssertLit();
             Assert.Equal(TallyLightConnectStatus.Closed, statuses.Last());
         }
     }

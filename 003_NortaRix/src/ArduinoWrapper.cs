@@ -117,12 +117,13 @@ namespace NortaRix {
         }
         /// <summary>
         /// 按当前状态（或全部关闭）重新计算各引脚数据
+        /// 全部关闭时同时加入发送队列
         /// </summary>
         /// <param name="clear">是否全部关闭</param>
         private void preinstall(bool clear) {
             for (var pin = 1; pin <= this.maxPin; ++pin) {
                 if (clear) {
-                    this.cal(pin, false);
+                    this.dataQueue.Enqueue(this.cal(pin, false));
                 } else {
                     this.cal(pin, this.flags[pin - 1]);
                 }
@@ -283,16 +284,20 @@ namespace NortaRix {
             var b = 1 << (index & 0x7);
 
             var buffer = new byte[3];
-            if (flag) {
-                this.pinData[group] |= b;
-            } else {
-                this.pinData[group] &= ~b;
+            // Callers and the send loop both change pinData, so each change and its message are
+            // made under one lock.
+            lock (this.pinData) {
+                if (flag) {
+                    this.pinData[group] |= b;
+                } else {
+                    this.pinData[group] &= ~b;
+                }
+                // This is a Firmata digital message: 0x90 plus the port, then the port's 8 bits split
+                // into two 7-bit bytes. For pinData[1] = 0x84 it sends 0x91, 0x04, 0x01.
+                buffer[0] = (byte)(0x90 | group);
+                buffer[1] = (byte)(this.pinData[group] & 0x7f);
+                buffer[2] = (byte)(this.pinData[group] >> 7);
             }
-            // This is a Firmata digital message: 0x90 plus the port, then the port's 8 bits split
-            // into two 7-bit bytes. For pinData[1] = 0x84 it sends 0x91, 0x04, 0x01.
-            buffer[0] = (byte)(0x90 | group);
-            buffer[1] = (byte)(this.pinData[group] & 0x7f);
-            buffer[2] = (byte)(this.pinData[group] >> 7);
             return buffer;
         }
 
