@@ -26,8 +26,8 @@ namespace Tests
         }
 
         /// <summary>
-        /// Runs the launcher's Main; the first tick tries to close the dialog, the next clicks
-        /// the named control of the card.
+        /// Runs the launcher's Main; the first tick tries to close and to minimize the dialog, the
+        /// next clicks the named control of the card.
         /// </summary>
         private static bool RunLauncher(string control)
         {
@@ -41,6 +41,8 @@ namespace Tests
                 {
                     shown = true;
                     form.Close();
+                    var minimize = Message.Create(form.Handle, 0x0112, (IntPtr)FrmSelectVersion.SC_MINIMIZE, IntPtr.Zero);
+                    typeof(FrmSelectVersion).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { minimize });
                     return;
                 }
                 timer.Stop();

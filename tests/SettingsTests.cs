@@ -77,7 +77,7 @@ namespace Tests
             try
             {
                 File.Delete(ini);
-                Assert.Equal("http://liveapi.example", Constant.DOMAIN_NAME);
+                Assert.Equal("https://liveapi.example", Constant.DOMAIN_NAME);
                 Assert.Equal("https://upgrade.example", Constant.UPDATE_URL);
 
                 File.WriteAllText(ini, "[Other]\nupgrade_url=http://wrong\n[UserData]\n live_api_url = http://127.0.0.1:8080 \n");

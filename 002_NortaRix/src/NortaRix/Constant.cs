@@ -509,7 +509,7 @@ namespace NortaRix
             }
         }
 
-        private const string _DOMAIN_NAME = "http://liveapi.example";
+        private const string _DOMAIN_NAME = "https://liveapi.example";
         /// <summary>
         /// Every URL getter reads app_profile.ini, section UserData, on each access and falls back
         /// to the built-in constant when the key is absent. This lets a deployment repoint services

@@ -226,17 +226,18 @@ namespace Startup
                         try
                         {
                             VZUtils.SevenZipUtil.Create(uploadZipFile, fs);
-                            // Source files are deleted only after the archive has been created.
+                            ProcessUtil.Run(bugReportPath, "2", uploadZipFile, "null", "true", UniqueId, "2");
+                            // Source files are deleted only after the archive has been created and
+                            // handed to the tool.
                             fs.ForEach(f =>
                             {
                                 VZUtils.FileUtil.DeleteFile(f);
                             });
-                            ProcessUtil.Run(bugReportPath, "2", uploadZipFile, "null", "true", UniqueId, "2");
                         }
                         catch
                         {
-                            // Any failure in creating, deleting or launching drops the archive.
-                            // Source files already deleted stay deleted.
+                            // A failure in creating or launching drops the archive and keeps the
+                            // source files.
                             VZUtils.FileUtil.DeleteFile(uploadZipFile);
                         }
                     }

@@ -101,8 +101,9 @@ namespace Startup
                 switch (m.WParam.ToInt32())
                 {
                     case SC_MINIMIZE:
-                        // Minimize hides the form, and the message still reaches the base handler.
-                        Hide();
+                        // Minimize keeps the dialog open, since hiding would end it with Cancel; the
+                        // message still reaches the base handler.
+                        WindowState = FormWindowState.Minimized;
                         break;
                 }
             }
