@@ -81,7 +81,7 @@ namespace Tests
                 string.Join("|", a(point, "Name"), point.Element("Content").Value, a(point, "FontFamily"), a(point, "FontSize"), a(point, "LineSpacing"), a(point, "FontWeight"),
                     a(point, "TextAlign"), a(point, "AutoSize"), a(point, "Decorations"), a(point.Element("Fill"), "Color"), a(point, "X"), a(point, "Y"), a(point, "Width"), a(point, "Height")));
             var para = texts[1];
-            Assert.Equal("Right|None|Overline|Italic|48|600|300|400|100",
+            Assert.Equal("Right|None|Strikethrough|Italic|48|600|300|400|100",
                 string.Join("|", a(para, "TextAlign"), a(para, "AutoSize"), a(para, "Decorations"), a(para, "FontStyle"), a(para, "FontSize"), a(para, "X"), a(para, "Y"), a(para, "Width"), a(para, "Height")));
         }
 

@@ -36,8 +36,8 @@ namespace GTDesigner
         readonly static string _bugReporterPath;
 
         /// <summary>
-        /// Handle to this process, captured once so every report reads memory, thread count and
-        /// processor time from the same object.
+        /// Handle to this process, captured once and refreshed before each report reads memory,
+        /// thread count and start time from it.
         /// </summary>
         readonly static Process m_Progress;
 
@@ -165,14 +165,13 @@ namespace GTDesigner
                 // Capacity is the exception text plus room for the header lines, to avoid
                 // regrowing the builder.
                 var content = new StringBuilder(exception.Length + 300);
+                m_Progress.Refresh();
                 content.Append("产品名：").Append(_productName).Append(" 版本号：").Append(_versionCode).AppendLine();
                 content.Append("客户端时间：").Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")).AppendLine();
                 content.Append("进程路径：").Append(_assemblyLocation).AppendLine();
                 content.Append("进程占用内存：").AppendFormat("{0:N}M", m_Progress.WorkingSet64 / 1024.0 / 1024.0).AppendLine();
                 content.Append("进程线程数：").AppendFormat(m_Progress.Threads.Count.ToString()).AppendLine();
-                // This is processor time consumed by the process, not wall-clock time since start,
-                // despite the label.
-                TimeSpan ts = m_Progress.TotalProcessorTime;
+                TimeSpan ts = DateTime.Now - m_Progress.StartTime;
                 content.Append("进程已运行时间：").Append(string.Format("{0} 天 {1} 小时 {2} 分钟 {3} 秒", ts.Days, ts.Hours, ts.Minutes, ts.Seconds)).AppendLine();
                 content.Append("操作系统版本号：").Append(Environment.OSVersion.VersionString).AppendLine();
                 content.Append("操作系统位数：").Append(Environment.Is64BitOperatingSystem ? "64bit" : "32bit").AppendLine();
@@ -200,7 +199,7 @@ namespace GTDesigner
                 // may exit first.
                 psi.UseShellExecute = false;
                 psi.CreateNoWindow = true;
-                Process.Start(psi);
+                Process.Start(psi)?.Dispose();
             }
             catch (Exception)
             {

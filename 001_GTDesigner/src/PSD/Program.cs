@@ -393,7 +393,7 @@ namespace GTDesigner.PSD
                         if (textFrame.Strikeout)
                         {
                             GraphicsTextDecoration w = new GraphicsTextDecoration();
-                            w.Location = GraphicsTextDecorationLocation.Overline;
+                            w.Location = GraphicsTextDecorationLocation.Strikethrough;
                             text.TextDecorations.Add(w);
                         }
                         var color = textFrame.Color.ToGdiPlusColor(); ;
@@ -643,7 +643,13 @@ namespace GTDesigner.PSD
                     return Crop(b, ix, iy, w, h);
                 }
             }
-            // Other formats are copied without trimming into 24-bit RGB, which has no alpha.
+            // Other formats are copied without trimming into 24-bit RGB, which has no alpha. A frame
+            // wholly off the canvas has no size left and yields null too.
+            if (w <= 0 || h <= 0)
+            {
+                b.Dispose();
+                return null;
+            }
             Bitmap xx = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
             using (Graphics g = Graphics.FromImage(xx))
             {
