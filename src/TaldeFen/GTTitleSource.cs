@@ -32,7 +32,7 @@ namespace TaldeFen
             return Package(uriList[0]);
         }
 
-        public byte[] ReadThumbnal()
+        public byte[] ReadThumbnail()
         {
             try
             {

@@ -48,12 +48,10 @@ namespace TaldeFen
     /// </summary>
     static class HeadInfoEx
     {
-        public static byte[] ToBytes(this HeadInfo titleEncryption)
+        public static byte[] ToBytes(this HeadInfo headInfo)
         {
-            byte[] buff = null;
-            string json = JsonConvert.SerializeObject(titleEncryption);
-            buff = Encoding.UTF8.GetBytes(json);
-            return buff;
+            string json = JsonConvert.SerializeObject(headInfo);
+            return Encoding.UTF8.GetBytes(json);
         }
 
         public static HeadInfo ToHead(this Stream stream)

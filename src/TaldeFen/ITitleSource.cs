@@ -15,7 +15,7 @@ namespace TaldeFen
         /// 读取缩略图
         /// </summary>
         /// <returns></returns>
-        byte[] ReadThumbnal();
+        byte[] ReadThumbnail();
 
         /// <summary>
         /// 将字幕规范打包为Stream

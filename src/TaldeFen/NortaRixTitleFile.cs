@@ -19,8 +19,8 @@ namespace TaldeFen
             set; get;
         }
 
-        //文件格式后缀
-        private static readonly byte[] NORTARIX_TITLE_FILE_FORMAT_SUFFIX = new byte[] { 103, 248, 62 };
+        //文件格式前缀
+        private static readonly byte[] NORTARIX_TITLE_FILE_FORMAT_PREFIX = new byte[] { 103, 248, 62 };
         private const int READ_BUFF_SIZE = 4096;
 
         //文件流
@@ -61,12 +61,12 @@ namespace TaldeFen
         /// <returns></returns>
         public static bool IsNortaRixTitleFile(Stream stream)
         {
-            if (stream.Length < 3)
+            if (stream.Length < NORTARIX_TITLE_FILE_FORMAT_PREFIX.Length)
                 return false;
 
-            byte[] buff = new byte[NORTARIX_TITLE_FILE_FORMAT_SUFFIX.Length];
+            byte[] buff = new byte[NORTARIX_TITLE_FILE_FORMAT_PREFIX.Length];
             stream.Read(buff, 0, buff.Length);
-            return buff.SequenceEqual(NORTARIX_TITLE_FILE_FORMAT_SUFFIX);
+            return buff.SequenceEqual(NORTARIX_TITLE_FILE_FORMAT_PREFIX);
         }
 
         public static bool IsNortaRixTitleFile(string filePath)
@@ -160,19 +160,18 @@ namespace TaldeFen
         {
             set
             {
-                long len = value;
                 headLenStream?.Close();
-                headLenStream = new MemoryStream(BitConverter.GetBytes(len),false);
+                headLenStream = new MemoryStream(BitConverter.GetBytes(value),false);
             }
             get
             {
                 if (headLenStream == null)
                 {
-                    DecyptionStream.Position = 0;
+                    DecryptionStream.Position = 0;
                     byte[] buff = new byte[8];
-                    DecyptionStream.Read(buff, 0, buff.Length);
+                    DecryptionStream.Read(buff, 0, buff.Length);
                     long len = BitConverter.ToInt64(buff, 0);
-                    if (len < 0 || len > DecyptionStream.Length - 8)
+                    if (len < 0 || len > DecryptionStream.Length - 8)
                     {
                         throw new Exception("文件格式不正确");
                     }
@@ -186,7 +185,7 @@ namespace TaldeFen
         /// <summary>
         /// 解密过的字幕文件数据
         /// </summary>
-        private MemoryStream DecyptionStream 
+        private MemoryStream DecryptionStream 
         {
             get 
             {
@@ -206,14 +205,13 @@ namespace TaldeFen
         {
             set
             {
-                HeadInfo info = value;
                 //已读取的文件先取出内容，内容的位置取决于原来的头长度
                 if (openStream != null && contentStream == null)
                 {
                     contentStream = (MemoryStream)Content;
                 }
 
-                byte[] headBuff = info.ToBytes();
+                byte[] headBuff = value.ToBytes();
                 headStream?.Close();
                 HeadLength = headBuff.Length;
                 headStream = new MemoryStream(headBuff,false);
@@ -225,8 +223,8 @@ namespace TaldeFen
                     //读取流
                     long headLength = HeadLength;
                     byte[] headBuff = new byte[headLength];
-                    DecyptionStream.Position = 8;
-                    DecyptionStream.Read(headBuff, 0, (int)headLength);
+                    DecryptionStream.Position = 8;
+                    DecryptionStream.Read(headBuff, 0, (int)headLength);
 
                     headStream = new MemoryStream(headBuff,false);
                 }
@@ -256,9 +254,9 @@ namespace TaldeFen
                 {
                     //读取流
                     long headLength = HeadLength;
-                    byte[] contentBuff = new byte[DecyptionStream.Length - headLength-8];
-                    DecyptionStream.Position = headLength + 8;
-                    DecyptionStream.Read(contentBuff, 0, contentBuff.Length);
+                    byte[] contentBuff = new byte[DecryptionStream.Length - headLength-8];
+                    DecryptionStream.Position = headLength + 8;
+                    DecryptionStream.Read(contentBuff, 0, contentBuff.Length);
 
                     contentStream = new MemoryStream(contentBuff,false);
                 }
@@ -329,7 +327,7 @@ namespace TaldeFen
             {
                 try
                 {
-                    return titleSource?.ReadThumbnal();
+                    return titleSource?.ReadThumbnail();
                 }
                 catch (Exception ex)
                 {
@@ -358,7 +356,7 @@ namespace TaldeFen
                     fileStream.SetLength(0);
                     fileStream.Position = 0;
                 }
-                fileStream.Write(NORTARIX_TITLE_FILE_FORMAT_SUFFIX, 0, 3);
+                fileStream.Write(NORTARIX_TITLE_FILE_FORMAT_PREFIX, 0, NORTARIX_TITLE_FILE_FORMAT_PREFIX.Length);
                 fileStream.Write(buff, 0, buff.Length);
             }
             catch (Exception ex)

@@ -92,10 +92,10 @@ namespace TaldeFen
             file.Compress = true;
 
             //检查重复，抛出异常
-            List<XAMLFile> reFile;
-            if (file.AllXAMLFile.HasRepeat(out reFile))
+            List<XAMLFile> repeatedFiles;
+            if (file.AllXAMLFile.HasRepeat(out repeatedFiles))
             {
-                string str = string.Join(",", reFile);
+                string str = string.Join(",", repeatedFiles);
                 throw new Exception(string.Format("具有{0}相同文件", str));
             }
             return file;
@@ -112,9 +112,7 @@ namespace TaldeFen
             //读取所有字幕文件流，以名称+后缀为唯一标准                
             foreach (var kv in uriStreamDict)
             {
-                Uri uri = kv.Key;
-                Stream stream = kv.Value;
-                XAMLFile xamlFile = new XAMLFile(uri, stream);                
+                XAMLFile xamlFile = new XAMLFile(kv.Key, kv.Value);
                 file.AllXAMLFile.Add(xamlFile);
             }
 
@@ -131,7 +129,7 @@ namespace TaldeFen
             if (Compress)
             {
                 //递归替换source
-                RecuriveReplaceSource(element);
+                RecursiveReplaceSource(element);
             }
             else
             {
@@ -152,7 +150,7 @@ namespace TaldeFen
                 }
 
                 //替换Source
-                RecuriveReplaceSource(element, parent);
+                RecursiveReplaceSource(element, parent);
                 
             }
 
@@ -166,7 +164,7 @@ namespace TaldeFen
         /// 递归替换Source为新路径
         /// </summary>
         /// <param name="element"></param>
-        private void RecuriveReplaceSource(XElement element, string folder = "")
+        private void RecursiveReplaceSource(XElement element, string folder = "")
         {
             if (element.HasAttributes)
             {
@@ -195,7 +193,7 @@ namespace TaldeFen
             {
                 foreach (XElement ele in element.Elements())
                 {
-                    RecuriveReplaceSource(ele,folder);
+                    RecursiveReplaceSource(ele,folder);
                 }
             }
         }
@@ -327,7 +325,7 @@ namespace TaldeFen
 
             public override string ToString()
             {
-                return (Name+Extension).ToString();
+                return Name+Extension;
             }
 
 

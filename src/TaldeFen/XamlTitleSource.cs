@@ -25,7 +25,7 @@ namespace TaldeFen
             return Package(new List<string> { path });
         }
 
-        public byte[] ReadThumbnal()
+        public byte[] ReadThumbnail()
         {
             Stream stream = saveZipFile();
             XAMLFiles xamlFiles = XAMLFiles.CreateUnCompressPackage(ZipUtil.UnZip(stream));
