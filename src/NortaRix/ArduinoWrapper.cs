@@ -167,7 +167,7 @@ namespace NortaRix {
                 this.sp = null;
             }
         }
-        private void pre() {
+        private void queuePinModes() {
             for (var index = 1; index <= maxPin; ++index) {
                 // 0xF4 is the Firmata set-pin-mode command; mode 0x01 makes pins 1..maxPin
                 // outputs.
@@ -180,9 +180,9 @@ namespace NortaRix {
         /// </summary>
         private void sendAction() {
             while (this.dataQueue.Count > 0) {
-                // tmp keeps the last message written so the idle loop can repeat it.
-                this.tmp = (byte[])this.dataQueue.Dequeue();
-                this.sp.Write(this.tmp, 0, this.tmp.Length);
+                // Kept so the idle loop can repeat the last message written.
+                this.lastMessage = (byte[])this.dataQueue.Dequeue();
+                this.sp.Write(this.lastMessage, 0, this.lastMessage.Length);
             }
         }
         /// <summary>
@@ -201,7 +201,7 @@ namespace NortaRix {
                             // Anything queued before the connection is dropped, so the pin-mode
                             // messages go out first.
                             this.dataQueue.Clear();
-                            this.pre();
+                            this.queuePinModes();
                             // This only rebuilds pinData from flags; it queues nothing. The next
                             // port message then carries the remembered states of the other pins in
                             // that port.
@@ -211,8 +211,8 @@ namespace NortaRix {
 
                         // When nothing new is queued, the last message written is written again
                         // about every 100 ms.
-                        if (this.dataQueue.Count == 0 && this.tmp!=null) {
-                            this.sp.Write(this.tmp, 0, this.tmp.Length);
+                        if (this.dataQueue.Count == 0 && this.lastMessage!=null) {
+                            this.sp.Write(this.lastMessage, 0, this.lastMessage.Length);
                         } else {
                             this.sendAction();
                         }
@@ -278,19 +278,19 @@ namespace NortaRix {
             if (index <= 0 || index > this.maxPin) {
                 return null;
             }
-            // Each port holds 8 pins: group is index / 8 and b is the bit index % 8. For pin 10,
-            // group = 1 and b = 1 << 2 = 4. The 0xf mask keeps group within pinData's 16 entries.
+            // Each port holds 8 pins: group is index / 8 and bit is 1 << (index % 8). For pin 10,
+            // group = 1 and bit = 1 << 2 = 4. The 0xf mask keeps group within pinData's 16 entries.
             var group = index >> 3 & 0xf;
-            var b = 1 << (index & 0x7);
+            var bit = 1 << (index & 0x7);
 
             var buffer = new byte[3];
             // Callers and the send loop both change pinData, so each change and its message are
             // made under one lock.
             lock (this.pinData) {
                 if (flag) {
-                    this.pinData[group] |= b;
+                    this.pinData[group] |= bit;
                 } else {
-                    this.pinData[group] &= ~b;
+                    this.pinData[group] &= ~bit;
                 }
                 // This is a Firmata digital message: 0x90 plus the port, then the port's 8 bits split
                 // into two 7-bit bytes. For pinData[1] = 0x84 it sends 0x91, 0x04, 0x01.
@@ -303,7 +303,7 @@ namespace NortaRix {
 
 
         protected virtual void Dispose(bool disposing) {
-            if (!this.destory) {
+            if (!this.disposed) {
                 if (disposing) {
                     this.stop = true;
                     // The loop only checks stop, so this gives it 1 second to exit. The cancel
@@ -313,7 +313,7 @@ namespace NortaRix {
                     }
                 }
             }
-            this.destory = true;
+            this.disposed = true;
         }
         public void Dispose() {
             this.Dispose(true);
@@ -340,8 +340,8 @@ namespace NortaRix {
         /// </summary>
         private TallyLightConnectStatus _status;
       
-        private byte[] tmp;
-        private bool destory;    
+        private byte[] lastMessage;
+        private bool disposed;    
         /// <summary>
         /// 连接状态
         /// </summary>
