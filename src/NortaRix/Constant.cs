@@ -92,8 +92,7 @@ namespace NortaRix
         /// </summary>
         public static string GetAppTitle()
         {
-            string version = GetVersion();
-            return string.Format("版本号：v{0}", version);
+            return string.Format("版本号：v{0}", GetVersion());
         }
         /// <summary>
         /// The returned suffix is appended to the per-user folder name in CONFIG_PATH, so any
@@ -184,13 +183,13 @@ namespace NortaRix
         {
             get
             {
-                if (string.IsNullOrEmpty(configPath2))
+                if (string.IsNullOrEmpty(configPathWithoutSuffix))
                 {
                     var path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                     var folder = "\\" + Constant.GetMyAppDataFolder();
-                    configPath2 = path + folder;
+                    configPathWithoutSuffix = path + folder;
                 }
-                return configPath2;
+                return configPathWithoutSuffix;
             }
         }
 
@@ -495,7 +494,7 @@ namespace NortaRix
             }
         }
         private static string configPath = "";
-        private static string configPath2 = "";
+        private static string configPathWithoutSuffix = "";
 
         /// <summary>
         /// Path.Combine with a single element returns it unchanged; the result is the INI next to

@@ -8,10 +8,10 @@ namespace Startup
     public class BugUtil
     {
         /// <summary>
-        /// Crash dumps of MAX_LEN bytes or fewer are never uploaded. Only larger ones pass the size
-        /// test.
+        /// Crash dumps of MIN_DMP_LEN bytes or fewer are never uploaded. Only larger ones pass the
+        /// size test.
         /// </summary>
-        private const Int32 MAX_LEN = 819200;
+        private const Int32 MIN_DMP_LEN = 819200;
         public static string DMP_FOLDER_PATH = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\nortarix\\crash";
         public static string STREAM_LOG_FOLDER_PATH = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\peldaro\\nortarix\\streamlog";
 
@@ -173,20 +173,20 @@ namespace Startup
 
                 if (fs != null && fs.Count > 0)
                 {
-                    var tmpCount = 0;
+                    var uploadedCount = 0;
                     fs.ForEach(f =>
                     {
                         var fileInfo = new FileInfo(f);
                         // Both time bounds are inclusive.
-                        if (new FileInfo(f).Length > MAX_LEN && fileInfo.CreationTime >= startTime && fileInfo.CreationTime <= endTime)
+                        if (fileInfo.Length > MIN_DMP_LEN && fileInfo.CreationTime >= startTime && fileInfo.CreationTime <= endTime)
                         {
-                            tmpCount++;
+                            uploadedCount++;
                             ProcessUtil.Run(bugReportPath, "2", f, "null", "true", UniqueId, "1");
                         }
                     });
                     // This is not updated when the folder has no dumps, so an earlier count stays
                     // in place.
-                    dmpFileCount = tmpCount;
+                    dmpFileCount = uploadedCount;
                     if (dmpFileCount > 0)
                     {
                         // Any failure reading the config leaves gpuInfo empty, and the summary

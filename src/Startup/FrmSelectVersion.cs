@@ -43,10 +43,10 @@ namespace Startup
         {
             vs = null;
 
-            VersionSelection vs2 = null;
+            VersionSelection storedSelection = null;
             try
             {
-                vs2 = VersionSelection.LoadVersionSelection();
+                storedSelection = VersionSelection.LoadVersionSelection();
             }
             catch (Exception ex)
             {
@@ -54,9 +54,9 @@ namespace Startup
                 Trace.WriteLine(ex.Message);
             }
 
-            if (vs2 != null)
+            if (storedSelection != null)
             {
-                vs = vs2;
+                vs = storedSelection;
                 return DialogResult.OK;
             }
 
