@@ -39,7 +39,7 @@ namespace GTDesigner
         /// Handle to this process, captured once and refreshed before each report reads memory,
         /// thread count and start time from it.
         /// </summary>
-        readonly static Process m_Progress;
+        readonly static Process m_Process;
 
         /// <summary>
         /// 版本号
@@ -68,16 +68,16 @@ namespace GTDesigner
         static BugReporter()
         {
             var assembly = Assembly.GetExecutingAssembly();
-            m_Progress = Process.GetCurrentProcess();
+            m_Process = Process.GetCurrentProcess();
 
             _writeDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "NortaRixGTDesigner\\Logs\\Temp");
-            _bugReporterPath = System.IO.Path.Combine(BaseDirectory, "BugReport.exe");
+            _bugReporterPath = Path.Combine(BaseDirectory, "BugReport.exe");
             _versionCode = assembly.GetName().Version.ToString().Split('.').Aggregate((a, b) => a.PadLeft(2, '0') + "." + b.PadLeft(2, '0'));
             // A missing product attribute makes the cast yield null and the property access throws
             // here, so the fallback only covers an attribute whose Product is null.
             _productName = (Attribute.GetCustomAttribute(assembly, typeof(AssemblyProductAttribute)) as AssemblyProductAttribute).Product ?? "芯象字幕编辑";
             _assemblyLocation = assembly.Location;
-            _computerName = GetComputeName();
+            _computerName = GetComputerName();
         }
 
         /// <summary>
@@ -128,7 +128,7 @@ namespace GTDesigner
         /// <summary>
         /// Returns null when the variable is unset; the catch only covers a thrown lookup.
         /// </summary>
-        static string GetComputeName()
+        static string GetComputerName()
         {
             try
             {
@@ -165,13 +165,13 @@ namespace GTDesigner
                 // Capacity is the exception text plus room for the header lines, to avoid
                 // regrowing the builder.
                 var content = new StringBuilder(exception.Length + 300);
-                m_Progress.Refresh();
+                m_Process.Refresh();
                 content.Append("产品名：").Append(_productName).Append(" 版本号：").Append(_versionCode).AppendLine();
                 content.Append("客户端时间：").Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")).AppendLine();
                 content.Append("进程路径：").Append(_assemblyLocation).AppendLine();
-                content.Append("进程占用内存：").AppendFormat("{0:N}M", m_Progress.WorkingSet64 / 1024.0 / 1024.0).AppendLine();
-                content.Append("进程线程数：").AppendFormat(m_Progress.Threads.Count.ToString()).AppendLine();
-                TimeSpan ts = DateTime.Now - m_Progress.StartTime;
+                content.Append("进程占用内存：").AppendFormat("{0:N}M", m_Process.WorkingSet64 / 1024.0 / 1024.0).AppendLine();
+                content.Append("进程线程数：").AppendFormat(m_Process.Threads.Count.ToString()).AppendLine();
+                TimeSpan ts = DateTime.Now - m_Process.StartTime;
                 content.Append("进程已运行时间：").Append(string.Format("{0} 天 {1} 小时 {2} 分钟 {3} 秒", ts.Days, ts.Hours, ts.Minutes, ts.Seconds)).AppendLine();
                 content.Append("操作系统版本号：").Append(Environment.OSVersion.VersionString).AppendLine();
                 content.Append("操作系统位数：").Append(Environment.Is64BitOperatingSystem ? "64bit" : "32bit").AppendLine();

@@ -3,6 +3,7 @@ using D2DEngine;
 using GraphicsEngine;
 using Microsoft.VisualBasic;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.PSD;
@@ -135,13 +136,13 @@ namespace GTDesigner.PSD
             System.Drawing.PSD.PsdFile psdReader = null;
             try
             {
-                System.Collections.Generic.IEnumerable<System.Drawing.PSD.Layer> layers = default(System.Collections.Generic.IEnumerable<System.Drawing.PSD.Layer>);
+                IEnumerable<Layer> layers;
                 try
                 {
                     psdReader = new System.Drawing.PSD.PsdFile();
                     // PS中工作需要有个文字框用于标识文字位置和宽高，释放的PSD有的带有，但GraphicsMill读取到空的文本图层，进而导入到字幕中，显示为1个像素，
                     // 为解决此问题，需要将这些空的图层过滤掉
-                    layers = psdReader.Load(szFilename).Layers.Where((Func<System.Drawing.PSD.Layer, bool>)((System.Drawing.PSD.Layer w) => w.Name != "</Layer group>" && w.Rect != Rectangle.Empty));
+                    layers = psdReader.Load(szFilename).Layers.Where(layer => layer.Name != "</Layer group>" && layer.Rect != Rectangle.Empty);
                 }
                 catch (IOException)
                 {
@@ -219,7 +220,7 @@ namespace GTDesigner.PSD
         /// <param name="layers">通过框架读取到的图层数据</param>
         /// <param name="depth">组嵌套的深度</param>
         /// <param name="index">图层的索引</param>
-        static void ImportToLayerFromGroup(string szTemp, GraphicsComposition graphicsComposition, PsdFrame groupedFrame, System.Collections.Generic.IEnumerable<System.Drawing.PSD.Layer> layers, int depth, ref int index)
+        static void ImportToLayerFromGroup(string szTemp, GraphicsComposition graphicsComposition, PsdFrame groupedFrame, IEnumerable<Layer> layers, int depth, ref int index)
         {
             LayerObject layerObject = null;
             int groupedFrameCount = 0;
@@ -227,7 +228,7 @@ namespace GTDesigner.PSD
             depth++;
             if (groupedFrame is PsdGroupFrame)
             {
-                var t = (PsdGroupFrame)groupedFrame;
+                var groupFrame = (PsdGroupFrame)groupedFrame;
 
                 // layerObject is always null at this point, so every group gets a fresh layer.
                 if (layerObject == null || layerObject.Composition.Objects.Count() > 0)
@@ -237,15 +238,15 @@ namespace GTDesigner.PSD
                     layerObject.Locked = groupedFrame.IsLocked;
                 }
 
-                foreach (PsdFrame i in t.Frames)
+                foreach (PsdFrame frame in groupFrame.Frames)
                 {
-                    if (i is PsdGroupFrame)
+                    if (frame is PsdGroupFrame)
                     {
-                        ImportToLayerFromGroup(szTemp, graphicsComposition, i, layers, depth, ref index);
+                        ImportToLayerFromGroup(szTemp, graphicsComposition, frame, layers, depth, ref index);
                     }
                     else
                     {
-                        ImportToLayer(graphicsComposition, layerObject, i, szTemp, layers, ref index);
+                        ImportToLayer(graphicsComposition, layerObject, frame, szTemp, layers, ref index);
                     }
                 }
 
@@ -270,7 +271,7 @@ namespace GTDesigner.PSD
                 // composition's first layer.
                 if (groupedFrameCount == 0)
                 {
-                    layerObject = (LayerObject)graphicsComposition.Objects[0]; ;  //图层组下的第一图层使用同一个图层容器
+                    layerObject = (LayerObject)graphicsComposition.Objects[0];  //图层组下的第一图层使用同一个图层容器
                 }
                 else
                 {
@@ -289,7 +290,7 @@ namespace GTDesigner.PSD
             //若数量为0，取第一个图层添加
             if (groupedFrameCount == 0)
             {
-                layerObject = (LayerObject)graphicsComposition.Objects[0]; ;  //图层组下的第一图层使用同一个图层容器
+                layerObject = (LayerObject)graphicsComposition.Objects[0];  //图层组下的第一图层使用同一个图层容器
                 ImportToLayer(graphicsComposition, layerObject, groupedFrame, szTemp, layers, ref index);
             }
         }
@@ -314,7 +315,7 @@ namespace GTDesigner.PSD
         /// <param name="szTemp">临时文件路径</param>
         /// <param name="layers">通过框架读取到的图层数据</param>
         /// <param name="index">图层的索引</param>
-        static void ImportToLayer(GraphicsComposition c, LayerObject l, PsdFrame psdFrame, string szTemp, System.Collections.Generic.IEnumerable<System.Drawing.PSD.Layer> layers, ref int index)
+        static void ImportToLayer(GraphicsComposition graphicsComposition, LayerObject layerObject, PsdFrame psdFrame, string szTemp, IEnumerable<Layer> layers, ref int index)
         {
             // Zero-size frames are skipped and do not advance index, so the picture layer list
             // stays aligned.
@@ -327,7 +328,7 @@ namespace GTDesigner.PSD
                     if (psdFrame is PsdTextFrame)  //说明是文本图层
                     {
                         textFrame = (PsdTextFrame)psdFrame;
-                        TextObject text = new TextObject(l.Composition);
+                        TextObject text = new TextObject(layerObject.Composition);
                         text.Text = textFrame.Text;
                         var font = textFrame.Font.Name.Split('-');
 
@@ -385,18 +386,18 @@ namespace GTDesigner.PSD
                         }
                         if (textFrame.Underline)
                         {
-                            GraphicsTextDecoration w = new GraphicsTextDecoration();
-                            w.Location = GraphicsTextDecorationLocation.Underline;
-                            text.TextDecorations.Add(w);
+                            GraphicsTextDecoration decoration = new GraphicsTextDecoration();
+                            decoration.Location = GraphicsTextDecorationLocation.Underline;
+                            text.TextDecorations.Add(decoration);
                         }
 
                         if (textFrame.Strikeout)
                         {
-                            GraphicsTextDecoration w = new GraphicsTextDecoration();
-                            w.Location = GraphicsTextDecorationLocation.Strikethrough;
-                            text.TextDecorations.Add(w);
+                            GraphicsTextDecoration decoration = new GraphicsTextDecoration();
+                            decoration.Location = GraphicsTextDecorationLocation.Strikethrough;
+                            text.TextDecorations.Add(decoration);
                         }
-                        var color = textFrame.Color.ToGdiPlusColor(); ;
+                        var color = textFrame.Color.ToGdiPlusColor();
                         // Byte channels scale to 0..1; 128 gives about 0.502.
                         ColorF colorF = new GraphicsEngine.ColorF((float)(color.R / 255.0), (float)(color.G / 255.0), (float)(color.B / 255.0), (float)(color.A / 255.0));
                         text.Fill.Type = GraphicsEngine.GraphicsBrushType.Color;
@@ -438,13 +439,13 @@ namespace GTDesigner.PSD
                         int height = psdFrame.Height;
                         // Width and height are cut to the canvas: a frame at X 1800 width 200 on a
                         // 1920 canvas keeps 120.
-                        if (psdFrame.X + psdFrame.Width > c.Width)
+                        if (psdFrame.X + psdFrame.Width > graphicsComposition.Width)
                         {
-                            width -= psdFrame.X + psdFrame.Width - c.Width;
+                            width -= psdFrame.X + psdFrame.Width - graphicsComposition.Width;
                         }
-                        if (psdFrame.Y + psdFrame.Height > c.Height)
+                        if (psdFrame.Y + psdFrame.Height > graphicsComposition.Height)
                         {
-                            height -= psdFrame.Y + psdFrame.Height - c.Height;
+                            height -= psdFrame.Y + psdFrame.Height - graphicsComposition.Height;
                         }
                         int cropX = 0, cropY = 0;
                         // A negative offset shortens the visible size and shifts the draw so the
@@ -474,38 +475,38 @@ namespace GTDesigner.PSD
                             // rectangles; smaller ones become image objects.
                             if (bmp.Width > 204 || bmp.Height > 204)
                             {
-                                var rect = new GraphicsEngine.RectangleObject(l.Composition);
+                                var rect = new GraphicsEngine.RectangleObject(layerObject.Composition);
                                 rect.Fill.Type = GraphicsEngine.GraphicsBrushType.Bitmap;
-                                var x = (GraphicsEngine.GraphicsBitmapSource)rect.Fill.Bitmap;
-                                x.Source = szFilename;
-                                x.GetResource();
+                                var bitmapSource = (GraphicsEngine.GraphicsBitmapSource)rect.Fill.Bitmap;
+                                bitmapSource.Source = szFilename;
+                                bitmapSource.GetResource();
                                 // Loading is asynchronous; polling until it finishes ensures the
                                 // bitmap exists before the object is added.
-                                while (x.Pending)
+                                while (bitmapSource.Pending)
                                 {
-                                    System.Threading.Thread.Sleep(100);
+                                    Thread.Sleep(100);
                                 }
                                 result = rect;
                             }
                             else
                             {
-                                var image = new GraphicsEngine.ImageObject(l.Composition);
-                                var x = new GraphicsEngine.GraphicsBitmapSource(c);
-                                x.Source = szFilename;
-                                x.GetResource();
-                                while (x.Pending)
+                                var image = new GraphicsEngine.ImageObject(layerObject.Composition);
+                                var bitmapSource = new GraphicsEngine.GraphicsBitmapSource(graphicsComposition);
+                                bitmapSource.Source = szFilename;
+                                bitmapSource.GetResource();
+                                while (bitmapSource.Pending)
                                 {
-                                    System.Threading.Thread.Sleep(100);
+                                    Thread.Sleep(100);
                                 }
-                                image.Bitmap = x;
+                                image.Bitmap = bitmapSource;
                                 result = image;
                             }
                             result.Dimensions = new GraphicsEngine.GraphicsVector(bmp.Width, bmp.Height);
                             // Negative offsets were cropped away, so the placed object starts at
                             // the canvas edge.
-                            var xx = Math.Max(0, psdFrame.X);
-                            var yy = Math.Max(0, psdFrame.Y);
-                            result.Location = new GraphicsEngine.GraphicsVector(xx, yy);
+                            var x = Math.Max(0, psdFrame.X);
+                            var y = Math.Max(0, psdFrame.Y);
+                            result.Location = new GraphicsEngine.GraphicsVector(x, y);
                         }
                     }
                     if (result != null)
@@ -516,8 +517,8 @@ namespace GTDesigner.PSD
 
                         //格式化图层名字
                         var name = FormatName(psdFrame.Name);
-                        result.Name = c.CreateUniqueName(name);
-                        l.Composition.Add(result, true);
+                        result.Name = graphicsComposition.CreateUniqueName(name);
+                        layerObject.Composition.Add(result, true);
                     }
                 }
                 catch (Exception ex)
@@ -620,27 +621,26 @@ namespace GTDesigner.PSD
                         return null;
                     }
 
-                    Bitmap bmp2 = new Bitmap(rightX, bottomY, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                    using (Graphics g = Graphics.FromImage(bmp2))
+                    Bitmap cropped = new Bitmap(rightX, bottomY, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                    using (Graphics g = Graphics.FromImage(cropped))
                     {
                         // The source is drawn at the crop offset so negative offsets shift it left
                         // or up into the new bitmap.
                         g.DrawImage(b, new PointF(ix, iy));
                         b.Dispose();
-                        return bmp2;
+                        return cropped;
                     }
                 }
             }
             // 64-bit images are converted to 32-bit ARGB and trimmed through the same path.
             if (b.PixelFormat == System.Drawing.Imaging.PixelFormat.Format64bppArgb || b.PixelFormat == System.Drawing.Imaging.PixelFormat.Format64bppPArgb)
             {
-                Bitmap r = new Bitmap(b.Width, b.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                using (Graphics g = Graphics.FromImage(r))
+                Bitmap converted = new Bitmap(b.Width, b.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                using (Graphics g = Graphics.FromImage(converted))
                 {
                     g.DrawImage(b, Point.Empty);
                     b.Dispose();
-                    b = r;
-                    return Crop(b, ix, iy, w, h);
+                    return Crop(converted, ix, iy, w, h);
                 }
             }
             // Other formats are copied without trimming into 24-bit RGB, which has no alpha. A frame
@@ -650,12 +650,12 @@ namespace GTDesigner.PSD
                 b.Dispose();
                 return null;
             }
-            Bitmap xx = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-            using (Graphics g = Graphics.FromImage(xx))
+            Bitmap copy = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+            using (Graphics g = Graphics.FromImage(copy))
             {
                 g.DrawImage(b, new PointF(ix, iy));
                 b.Dispose();
-                return xx;
+                return copy;
             }
         }
 
